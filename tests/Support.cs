@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 
 internal static class Support {
   internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -14,8 +13,8 @@ internal static class Support {
   /// The update envelope: base64 of the payload's JSON bytes and of their RSA SHA-256 signature.
   /// </summary>
   internal static string Sign(RSACryptoServiceProvider key, object payload) {
-    byte[] bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(payload));
-    return new JavaScriptSerializer().Serialize(new { payload = Convert.ToBase64String(bytes), signature = Convert.ToBase64String(key.SignData(bytes, "SHA256")) });
+    byte[] bytes = Encoding.UTF8.GetBytes(Release.Json.Serialize(payload));
+    return Release.Json.Serialize(new { payload = Convert.ToBase64String(bytes), signature = Convert.ToBase64String(key.SignData(bytes, "SHA256")) });
   }
   /// <summary>
   /// Pairs of entry name and content; a null content makes a folder entry.

@@ -36,7 +36,7 @@ public class UpdateTests {
       Plan plan = new Plan { schema = Delta.Format, product = "county", channel = "stable", fromVersion = "1.0.9.0", version = "1.1.0.0",
         source = new[] { library, new FileRow { path = "app/" + Release.Exe, size = oldClient.Length, sha256 = Support.Sha(oldClient) } },
         target = new[] { library, new FileRow { path = "app/" + Release.Exe, size = client.Length, sha256 = Support.Sha(client) } } };
-      byte[] zip = Support.Zip("delta.json", Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(plan)), "app/" + Release.Exe, client);
+      byte[] zip = Support.Zip("delta.json", Encoding.UTF8.GetBytes(Release.Json.Serialize(plan)), "app/" + Release.Exe, client);
       Manifest full = new Manifest { product = "county", channel = "stable", version = "1.1.0.0", size = zip.Length * 10L, sha256 = new string('a', 64) };
       DeltaInfo signed = new DeltaInfo { schema = Delta.Format, product = "county", channel = "stable", fromVersion = "1.0.9.0", version = "1.1.0.0", fullSha256 = full.sha256, sha256 = Support.Sha(zip), size = zip.Length };
       DeltaInfo info = Delta.Verify(Support.Sign(key, signed), full, "1.0.9.0", key.ToXmlString(false));
