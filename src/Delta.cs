@@ -1,11 +1,7 @@
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
-using System.Windows.Forms;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;

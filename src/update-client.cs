@@ -1,13 +1,10 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 internal sealed class Manifest { public string product, channel, version, sha256; public long size; }
 internal sealed class Envelope { public string payload, signature; }
