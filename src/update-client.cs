@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 
 internal sealed class Manifest { public string product, channel, version, sha256; public long size; }
 internal sealed class Envelope { public string payload, signature; }
@@ -13,7 +14,7 @@ internal static partial class Release {
   /// <summary>
   /// Input longer than 32768 characters is refused by the serializer.
   /// </summary>
-  internal static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 32768 };
+  internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 32768 };
   internal const string Product = "延包县级管理员端";
   internal const string Exe = "延包县级管理员端.exe";
   internal const long MaxZip = 1024L * 1024 * 1024;
@@ -26,7 +27,7 @@ internal static partial class Release {
   /// </summary>
   internal static long Copy(Stream input, Stream output, long limit) { long total = 0; byte[] buffer = new byte[81920]; int read; while ((read = input.Read(buffer, 0, buffer.Length)) > 0) { total += read; Require(total <= limit, "内容超出大小限制"); output.Write(buffer, 0, read); } return total; }
   internal static void App(string folder, string version) {
-    FileVersionInfo info = FileVersionInfo.GetVersionInfo(Path.Combine(folder, Release.Exe));
+    FileVersionInfo info = FileVersionInfo.GetVersionInfo(Path.Combine(folder, Exe));
     Version actual = new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
     // The folder must hold the expected executable, with matching product name, original filename
     // and four-part file version, plus an _internal directory.
