@@ -47,7 +47,7 @@ internal static class Launcher {
     // The bundled version is identified only by the executable's digest. Any other build stops the
     // launcher.
     string version = digest == "12b081e426340e413d9188f27df4b7c1734d0b0e607efa022fe73cc298b6d62a" ? "1.1.0.0" : "";
-    Release.Require(version.Length > 0, "首装业务程序与已交付版本不匹配"); Release.App(folder, version); return Release.Number(version);
+    Release.Require(version.Length > 0, "首装业务程序与已交付版本不匹配"); Release.VerifyApp(folder, version); return Release.Number(version);
   }
   /// <summary>
   /// Only IOException is swallowed, so a failed write does not replace the error being handled.
@@ -86,12 +86,12 @@ internal static class Launcher {
       Manifest m = Release.Verify(json, UpdatePublicKey);
       // Skipped unless newer than the running version, above the highest rejected one, and above a
       // candidate already staged.
-      Version first = Release.Number(m.version); if (first <= Release.Number(running) || first <= Release.Number(Read("bad", "0.0.0.0")) || (File.Exists(P("ready")) && first <= Release.Number(Read("candidate", "0.0.0.0")))) return;
+      Version offered = Release.Number(m.version); if (offered <= Release.Number(running) || offered <= Release.Number(Read("bad", "0.0.0.0")) || (File.Exists(P("ready")) && offered <= Release.Number(Read("candidate", "0.0.0.0")))) return;
       string stage = P("stage-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(stage);
       try {
         if (!TryDelta(running, m, stage)) {
           string pkg = Path.Combine(stage, "package.zip");
-          using (FileStream fs = new FileStream(pkg, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)) { Fetch(UpdateBaseUrl + "county-" + first + ".zip", fs, m.size); fs.Position = 0; Release.Unpack(fs, m, stage); }
+          using (FileStream fs = new FileStream(pkg, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)) { Fetch(UpdateBaseUrl + "county-" + offered + ".zip", fs, m.size); fs.Position = 0; Release.Unpack(fs, m, stage); }
           File.Delete(pkg);
         }
         // A leftover folder for the same version is replaced. After the Move, stage no longer
@@ -206,13 +206,13 @@ internal static class Launcher {
         bool ready = false; exit = 1;
         try {
           string dir = AppDir(selected);
-          try { Release.App(dir, selected); }
+          try { Release.VerifyApp(dir, selected); }
           catch (Exception) {
             if (trial || selected == Bundled.ToString()) throw;
             // The fallback must lie between Bundled and the failing version; anything else drops
             // to Bundled.
             string prior = Read("previous", Bundled.ToString()); if (Release.Number(prior) < Bundled || Release.Number(prior) >= Release.Number(selected)) prior = Bundled.ToString();
-            try { Release.App(AppDir(prior), prior); } catch (Exception) { prior = Bundled.ToString(); }
+            try { Release.VerifyApp(AppDir(prior), prior); } catch (Exception) { prior = Bundled.ToString(); }
             Reject(selected); Set("active", prior); Set("block", "1"); continue;
           }
           ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(dir, Release.Exe)) { WorkingDirectory = dir, UseShellExecute = false };

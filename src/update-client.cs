@@ -26,7 +26,7 @@ internal static partial class Release {
   /// bytes.
   /// </summary>
   internal static long Copy(Stream input, Stream output, long limit) { long total = 0; byte[] buffer = new byte[81920]; int read; while ((read = input.Read(buffer, 0, buffer.Length)) > 0) { total += read; Require(total <= limit, "内容超出大小限制"); output.Write(buffer, 0, read); } return total; }
-  internal static void App(string folder, string version) {
+  internal static void VerifyApp(string folder, string version) {
     FileVersionInfo info = FileVersionInfo.GetVersionInfo(Path.Combine(folder, Exe));
     Version actual = new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
     // The folder must hold the expected executable, with matching product name, original filename
@@ -65,6 +65,6 @@ internal static partial class Release {
         bytes -= entry.Length;
       }
     }
-    App(Path.Combine(stage, "app"), m.version);
+    VerifyApp(Path.Combine(stage, "app"), m.version);
   }
 }

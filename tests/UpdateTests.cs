@@ -16,7 +16,7 @@ public class UpdateTests {
       Manifest m = Release.Verify(envelope, key.ToXmlString(false));
       Assert.Equal("1.1.0.0", m.version);
       using (FileStream pkg = Package(dir, zip)) Release.Unpack(pkg, m, stage);
-      Release.App(Path.Combine(stage, "app"), "1.1.0.0");
+      Release.VerifyApp(Path.Combine(stage, "app"), "1.1.0.0");
       Assert.Equal(Library, File.ReadAllBytes(Path.Combine(stage, "app", "_internal", "lib.dll")));
 
       Refused("清单签名无效", () => Release.Verify(envelope, other.ToXmlString(false)));
